@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace TwistedCube.Online;
+
+public sealed record DailyBoard(string Day, int Total, List<DailyEntry> Top, DailyEntry Me);
+
+public sealed record SubmitReply(int Rank, int Total);
