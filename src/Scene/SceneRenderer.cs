@@ -133,7 +133,7 @@ public sealed class SceneRenderer : IDisposable
 
     /// <summary>Pushes the matrix stack and applies the cube's own rotation, so what draws next
     /// lands in the yard's model space.</summary>
-    void PushFrame()
+    public void PushFrame()
     {
         Rlgl.PushMatrix();
         float q = Math.Clamp(_frame.W, -1f, 1f);

@@ -1,0 +1,3 @@
+#version 330
+// The shadow pass writes depth only.
+void main() {}
