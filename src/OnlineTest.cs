@@ -33,9 +33,9 @@ public static class OnlineTest
             state = a.Finish(race.Id, new("L D L' D' B2 U"));
             Check("the faster wins, the loser's rating falls", state.Status == "finished" && state.Winner == bob && state.RatingChange < 0);
         }
-        catch (AggregateException e) when (e.GetBaseException() is HttpRequestException or TaskCanceledException)
+        catch (Exception e)
         {
-            Console.WriteLine($"FAIL  the game server at {url} can't be reached: {e.GetBaseException().Message}");
+            Console.WriteLine($"FAIL  the game server at {url}: {e.GetBaseException().Message}");
             return 1;
         }
         Console.WriteLine($"online selftest: {failed} failed");

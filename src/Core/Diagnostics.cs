@@ -16,11 +16,12 @@ public static class Diagnostics
     public static string? WriteCrash(Exception? error)
     {
         string path = Path.Combine(SaveManager.Folder, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
+        if (error == null) return null;
         try
         {
             Directory.CreateDirectory(SaveManager.Folder);
-            File.WriteAllText(path, error!.ToString());
-            return error == null ? null : path;
+            File.WriteAllText(path, error.ToString());
+            return path;
         }
         catch (Exception) { return null; }
     }
