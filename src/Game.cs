@@ -120,10 +120,11 @@ public sealed class Game : IDisposable
     {
         if (Raylib.IsMouseButtonDown(MouseButton.Left) && !_ui.Over) Turn(Raylib.GetMouseDelta());
         _distance = Math.Clamp(_distance - Raylib.GetMouseWheelMove(), 8, 30);
+        if (!_ui.Pressed || _ui.Over) return;
         var ray = Raylib.GetScreenToWorldRay(_ui.Pointer, cam);
         var back = Quaternion.Inverse(_frame);
         var hit = Raylib.GetRayCollisionBox(new(Vector3.Transform(ray.Position, back), Vector3.Transform(ray.Direction, back)), new(new(-1.5f), new(1.5f)));
-        if (!_ui.Pressed || _ui.Over || !hit.Hit) return;
+        if (!hit.Hit) return;
         _scene.Puff(Vector3.Transform(hit.Point, _frame), Vector3.Transform(hit.Normal, _frame));
         _audio.Play(Sfx.Snap);
     }
@@ -162,8 +163,11 @@ public sealed class Game : IDisposable
         if (action == AccountBadge.Action.None) return;
         _login.Name = action == AccountBadge.Action.Switch ? _account?.Username ?? "" : "";
         _keepProgress = action == AccountBadge.Action.KeepProgress;
-        if (action == AccountBadge.Action.LogOut) _store.Data.LastUser = "";
-        _store.Save();
+        if (action == AccountBadge.Action.LogOut)
+        {
+            _store.Data.LastUser = "";
+            _store.Save();
+        }
         (_screen, _settingsOpen) = (action == AccountBadge.Action.Admin ? Screen.Admin : Screen.Login, false);
     }
 

@@ -15,8 +15,8 @@ public static class Diagnostics
     /// <summary>The crash file's path, or null.</summary>
     public static string? WriteCrash(Exception? error)
     {
-        string path = Path.Combine(SaveManager.Folder, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
         if (error == null) return null;
+        string path = Path.Combine(SaveManager.Folder, $"crash-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
         try
         {
             Directory.CreateDirectory(SaveManager.Folder);
