@@ -91,7 +91,7 @@ public sealed class UIManager(AudioManager? audio)
         Block(r);
         Text(label, r.X, r.Y - S(12), 15, Palette.InkSoft);
         if (InputEnabled && Pressed && Raylib.CheckCollisionPointRec(Pointer, r)) _focus = label;
-        if (PendingFill?.Label == label) (value, _focus) = (PendingFill.Value.Text, label);
+        if (PendingFill?.Label == label) (value, _focus, PendingFill) = (PendingFill.Value.Text, label, null);
         if (_focus == label)
         {
             for (int ch = Raylib.GetCharPressed(); ch != 0; ch = Raylib.GetCharPressed()) value += char.ConvertFromUtf32(ch);
