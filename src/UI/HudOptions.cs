@@ -1,5 +1,3 @@
-using Raylib_cs;
-
 namespace TwistedCube.UI;
 
 public readonly record struct HudOptions(
