@@ -9,7 +9,7 @@ public enum SceneMaterial { Ground, Brick, Roof, Wood, Leaf, Petal, Linen }
 /// <summary>The yard below the cube (y up): built from raylib's generated meshes, so after the window opens.</summary>
 public sealed class Courtyard : IDisposable
 {
-    const float GroundY = -5.6f;
+    public const float GroundY = -5.6f;
 
     public sealed record Part(SceneMaterial Kind, Vector3 Tint, Mesh[] Meshes, bool Caster = true, bool CutBelow = false, bool DoubleSided = false, int Seasons = 15);
 

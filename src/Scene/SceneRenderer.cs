@@ -55,7 +55,7 @@ public sealed class SceneRenderer : IDisposable
             s.Set("u_petal", Courtyard.PetalColours);
             s.Set("u_pathDir", new Vector2(MathF.Cos(-1.8907964f), MathF.Sin(-1.8907964f)));
             s.Set("u_cutY", -1.55f);
-            s.Set("u_groundY", -5.6f);
+            s.Set("u_groundY", Courtyard.GroundY);
             s.Set("u_tavernDir", new Vector2(MathF.Cos(-0.7907964f), MathF.Sin(-0.7907964f)));
             s.Set("u_castle", Courtyard.CastleAt);
             s.Set("u_road", Courtyard.Road);
@@ -160,7 +160,7 @@ public sealed class SceneRenderer : IDisposable
             FovY = quality >= 2 ? 40f : 26f, Projection = CameraProjection.Orthographic,
         };
         Raylib.BeginTextureMode(_shadowRt);
-        Raylib.ClearBackground(new Color(255, 255, 255, 255));
+        Raylib.ClearBackground(Color.White);
         Raylib.BeginMode3D(lightCam);
         var mvp = Raymath.MatrixMultiply(Rlgl.GetMatrixModelview(), Rlgl.GetMatrixProjection());
         PushFrame();
@@ -371,7 +371,7 @@ public sealed class SceneRenderer : IDisposable
         Raylib.BeginShaderMode(_post.Shader);
         Raylib.DrawTexturePro(_rt.Texture,
             new Rectangle(0, 0, _rt.Texture.Width, -_rt.Texture.Height),   // GL render textures are upside down
-            new Rectangle(0, 0, sw, sh), Vector2.Zero, 0, new Color(255, 255, 255, 255));
+            new Rectangle(0, 0, sw, sh), Vector2.Zero, 0, Color.White);
         Raylib.EndShaderMode();
     }
 
