@@ -22,7 +22,7 @@ public static class AccountBadge
         ui.Block(card);
         ui.SurfaceRect(card, Surface.Note, ui.S(10), 0, ui.S(8));
         ui.Rivet(new Vector2(card.X + card.Width / 2, card.Y + ui.S(8)), ui.S(5));
-        // Identity: a colored initial, the name, and a status line.
+        // Identity: a coloured initial, the name, and a status line.
         Vector2 dot = new(card.X + ui.S(32), card.Y + ui.S(30));
         Raylib.DrawCircleV(dot, ui.S(16), ui.Fade(guest ? Palette.SkyBlue
             : admin ? Palette.BrassAccent : Palette.MossGreen));
